@@ -13,7 +13,6 @@ using Intel.DS.CameraCalibrator.Views.Windows;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Windows.Navigation;
-using Intel.DS.CameraCalibrator.Views.Interfaces;
 using System.ComponentModel;
 using System.Windows.Shapes;
 using Intel.DS.CameraCalibrator.Properties;

@@ -256,7 +256,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages {
 
                     // Capture is stopped before leaving; both result pages run without a live
                     // camera.
-                    int result = CameraCalibratorDLL.dsStopCapture();
+                    bool result = CameraCalibratorDLL.dsStopCapture();
                     Utils.CheckForApiErrors(result);
                     if (failed) {
                         NavigationManager.GoToPath("Views/Pages/HealthCheckBad.xaml");
