@@ -49,6 +49,7 @@ namespace Intel.DS.CameraCalibrator {
         
         public static bool LoadAnimation(string animationName, int width, int height) {
             if ((s_animationManager != null)) {
+                ClearAnimation();
                 s_animationManager.m_webBrowser = new System.Windows.Forms.WebBrowser();
                 s_animationManager.m_webBrowser.DocumentCompleted += s_animationManager.webBrowser_DocumentCompleted;
                 s_animationManager.m_animationLoaded = false;
@@ -239,6 +240,7 @@ namespace Intel.DS.CameraCalibrator {
                     // Blanking the document before dropping the reference stops the discarded
                     // page's script from ticking.
                     s_animationManager.m_webBrowser.DocumentText = "";
+                    s_animationManager.m_webBrowser.Dispose();
                     s_animationManager.m_webBrowser = null;
                 }
             }
@@ -320,6 +322,9 @@ namespace Intel.DS.CameraCalibrator {
                 if (((this.m_bitmap == null) 
                             || ((this.m_bitmap.Width != width) 
                             || (this.m_bitmap.Height != height)))) {
+                    if ((this.m_bitmap != null)) {
+                        this.m_bitmap.Dispose();
+                    }
                     this.m_bitmap = new System.Drawing.Bitmap(width, height);
                     this.m_writableBitmap = new System.Windows.Media.Imaging.WriteableBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Bgr24, null);
                 }
@@ -351,6 +356,7 @@ namespace Intel.DS.CameraCalibrator {
                         this.m_bitmap.UnlockBits(data);
                     }
                 }
+                graphics.Dispose();
             }
             // This can be null when the size is zero or negative and no earlier frame was ever
             // rendered.
@@ -593,12 +599,12 @@ namespace Intel.DS.CameraCalibrator {
                 double topBottomMargin = ((s_contentFrame.ActualHeight - s_foundation.ContentFrameworkElement.ActualHeight) / 2.0);
                 s_transitionImage.Visibility = System.Windows.Visibility.Collapsed;
                 s_transitionImage.Source = renderImage;
-                s_transitionImage.Width = renderImage.Width;
-                s_transitionImage.Height = renderImage.Height;
                 s_transitionImage.Margin = new System.Windows.Thickness(leftMargin, topBottomMargin, leftMargin, topBottomMargin);
                 // A zero-sized content area yields a null snapshot, and the overlay then stays
                 // collapsed.
                 if ((s_transitionImage.Source != null)) {
+                    s_transitionImage.Width = renderImage.Width;
+                    s_transitionImage.Height = renderImage.Height;
                     s_transitionImage.Opacity = 1;
                     s_transitionImage.Visibility = System.Windows.Visibility.Visible;
                 }

@@ -225,7 +225,8 @@ namespace Intel.DS.CameraCalibrator
         {
             double dpi = 96;
 
-            var dpiTest = System.Drawing.Graphics.FromImage(new System.Drawing.Bitmap(1, 1));
+            var dpiBitmap = new System.Drawing.Bitmap(1, 1);
+            var dpiTest = System.Drawing.Graphics.FromImage(dpiBitmap);
             try
             {
                 dpi = dpiTest.DpiX;
@@ -233,6 +234,7 @@ namespace Intel.DS.CameraCalibrator
             finally
             {
                 dpiTest.Dispose();
+                dpiBitmap.Dispose();
             }
 
             return dpi / 96;
@@ -346,6 +348,7 @@ namespace Intel.DS.CameraCalibrator
                             QueryServiceConfig(svc, ptr, 0, ref bytesNeeded);
                             if (bytesNeeded > 0)
                             {
+                                Marshal.FreeCoTaskMem(ptr);
                                 ptr = Marshal.AllocCoTaskMem(bytesNeeded);
                                 int result = QueryServiceConfig(svc, ptr, bytesNeeded, ref bytesNeeded);
                                 if (result != 0)
@@ -392,7 +395,7 @@ namespace Intel.DS.CameraCalibrator
                     }
                     else
                     {
-                        int gleResult = GetLastError();
+                        int gleResult = Marshal.GetLastWin32Error();
                         if (gleResult == ERROR_SERVICE_DOES_NOT_EXIST || gleResult == ERROR_INVALID_NAME)
                         {
                             isChanged = true;
@@ -442,7 +445,7 @@ namespace Intel.DS.CameraCalibrator
                         isRestored &= sc.Status == s_previousServiceStatus;
                     }
                 }
-                catch (System.InvalidOperationException) 
+                catch (System.InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ERROR_SERVICE_DOES_NOT_EXIST)
                 {
                     isRestored = true; // no service installed, no change required
                 }
@@ -475,7 +478,7 @@ namespace Intel.DS.CameraCalibrator
                         isSaved = sc.Status == ServiceControllerStatus.Stopped;
                     }
                 }
-                catch (System.InvalidOperationException)
+                catch (System.InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ERROR_SERVICE_DOES_NOT_EXIST)
                 {
                     isSaved = true; // no service installed, no change required
                 }
@@ -781,19 +784,21 @@ namespace Intel.DS.CameraCalibrator
                                     {
                                         if (fileSize > 0)
                                         {
-                                            stream.CopyToAsync(fileStream, 4096, cancellationToken);
+                                            var copy = stream.CopyToAsync(fileStream, 4096, cancellationToken);
                                             while (!done && !cancellationToken.IsCancellationRequested)
                                             {
                                                 downloadProgressDelegate(progress, done, filepath);
                                                 Thread.Sleep(30);
                                                 progress = (double)fileStream.Position / fileSize;                                        
-                                                done = fileStream.Position == fileSize;                                        
+                                                done = copy.IsCompleted;                                        
                                             }
                                         }
                                         else // no size remote hence no incremental copy status
                                         {
                                             downloadProgressDelegate(0.9, false, filepath);
                                             stream.CopyTo(fileStream);
+                                            progress = 1;
+                                            done = true;
                                         }
                                     }
                                     catch (Exception)

@@ -42,30 +42,29 @@ namespace Intel.DS.CameraCalibrator.Tests
             Assert.Equal(0, Utils.Registry.GetLong("NeverWritten"));
         }
 
-        [Fact]
-        public async Task DownloadLatestVersionReportsProgressUntilTheFileIsComplete()
+        /// <summary>
+        /// Serves one HEAD for the size and then one GET for the bytes on a free loopback port,
+        /// each answered by respond (whose flag tells a HEAD), and downloads from it. Returns the
+        /// progress and path of the report that says done.
+        /// </summary>
+        private static async Task<Tuple<double, string>> Download(Action<HttpListenerResponse, bool> respond)
         {
-            var content = Enumerable.Range(0, 8192).Select(i => (byte)i).ToArray();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
             using (var server = new HttpListener())
+            using (var cancellation = new CancellationTokenSource())
             {
                 server.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 server.Start();
                 var serving = Task.Run(() =>
                 {
-                    // One HEAD for the size, then one GET for the bytes.
                     for (var request = 0; request < 2; request++)
                     {
                         var context = server.GetContext();
-                        context.Response.ContentLength64 = content.Length;
-                        if (context.Request.HttpMethod != "HEAD")
-                        {
-                            context.Response.OutputStream.Write(content, 0, content.Length);
-                        }
+                        respond(context.Response, context.Request.HttpMethod == "HEAD");
                         context.Response.Close();
                     }
                 });
@@ -78,14 +77,37 @@ namespace Intel.DS.CameraCalibrator.Tests
                     {
                         finished.TrySetResult(Tuple.Create(progress, path));
                     }
-                }, CancellationToken.None);
+                }, cancellation.Token);
 
-                Assert.Same(finished.Task, await Task.WhenAny(finished.Task, Task.Delay(TimeSpan.FromSeconds(30))));
-                var result = await finished.Task;
-                Assert.Equal(1d, result.Item1);
-                Assert.Equal(content, File.ReadAllBytes(result.Item2));
+                try
+                {
+                    Assert.Same(finished.Task, await Task.WhenAny(finished.Task, Task.Delay(TimeSpan.FromSeconds(30))));
+                }
+                finally
+                {
+                    // Ends a download that never reported done.
+                    cancellation.Cancel();
+                }
                 await serving;
+                return await finished.Task;
             }
+        }
+
+        [Fact]
+        public async Task DownloadLatestVersionReportsProgressUntilTheFileIsComplete()
+        {
+            var content = Enumerable.Range(0, 8192).Select(i => (byte)i).ToArray();
+
+            var result = await Download((response, head) =>
+            {
+                response.ContentLength64 = content.Length;
+                if (!head)
+                {
+                    response.OutputStream.Write(content, 0, content.Length);
+                }
+            });
+            Assert.Equal(1d, result.Item1);
+            Assert.Equal(content, File.ReadAllBytes(result.Item2));
 
             Utils.Update.LastUpdateData = null;
             double nothingProgress = -1;
@@ -95,6 +117,36 @@ namespace Intel.DS.CameraCalibrator.Tests
             Assert.Equal(0d, nothingProgress);
             Assert.True(nothingDone);
             Assert.Null(nothingPath);
+        }
+
+        [Fact]
+        public async Task DownloadLatestVersionEndsWithoutASizeOrWhenTheFileIsShort()
+        {
+            var content = Enumerable.Range(0, 8192).Select(i => (byte)i).ToArray();
+
+            // No size from the server: the whole stream is copied, then reported complete.
+            var unsized = await Download((response, head) =>
+            {
+                response.SendChunked = !head;
+                if (!head)
+                {
+                    response.OutputStream.Write(content, 0, content.Length);
+                }
+            });
+            Assert.Equal(1d, unsized.Item1);
+            Assert.Equal(content, File.ReadAllBytes(unsized.Item2));
+
+            // The file ends before the size the HEAD gave: a failure, and no file.
+            var shortFile = await Download((response, head) =>
+            {
+                response.ContentLength64 = head ? content.Length : content.Length / 2;
+                if (!head)
+                {
+                    response.OutputStream.Write(content, 0, content.Length / 2);
+                }
+            });
+            Assert.True(shortFile.Item1 < 1);
+            Assert.Null(shortFile.Item2);
         }
 
         [Fact]

@@ -163,6 +163,11 @@ namespace Intel.DS.CameraCalibrator.Controls
                             // Clear any pressed marker left from an earlier display, so the link
                             // starts in its hover or normal state.
                             i.Tag = null;
+                            // Handlers from an earlier display are removed first, so each runs once.
+                            i.MouseEnter -= InlineLink_MouseEnter;
+                            i.MouseLeave -= InlineLink_MouseLeave;
+                            i.MouseDown -= InlineLink_MouseDown;
+                            i.MouseUp -= InlineLink_MouseUp;
                             i.MouseEnter += InlineLink_MouseEnter;
                             i.MouseLeave += InlineLink_MouseLeave;
                             i.MouseDown += InlineLink_MouseDown;

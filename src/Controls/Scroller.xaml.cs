@@ -68,11 +68,15 @@ namespace Intel.DS.CameraCalibrator.Controls
             // forward.
             m_scrollbarTimeout = System.Environment.TickCount;
 
-            // The timer ticks every 15 ms at Render priority. It exists only after Loaded, so a
-            // startTimer call before then only records the deadline.
-            m_scrollbarTimer = new DispatcherTimer(DispatcherPriority.Render);
-            m_scrollbarTimer.Tick += ScrollbarTimer_Tick;
-            m_scrollbarTimer.Interval = new TimeSpan(0, 0, 0, 0, 15);
+            // The timer ticks every 15 ms at Render priority. It exists only after the first
+            // Loaded, so a startTimer call before then only records the deadline; a later Loaded
+            // keeps the same timer.
+            if (m_scrollbarTimer == null)
+            {
+                m_scrollbarTimer = new DispatcherTimer(DispatcherPriority.Render);
+                m_scrollbarTimer.Tick += ScrollbarTimer_Tick;
+                m_scrollbarTimer.Interval = new TimeSpan(0, 0, 0, 0, 15);
+            }
         }
 
         private void Scroller_LayoutUpdated(object sender, EventArgs e)

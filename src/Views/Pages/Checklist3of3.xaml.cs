@@ -61,7 +61,11 @@ namespace Intel.DS.CameraCalibrator.Views.Pages {
         private void ButtonNext_Loaded(Object sender, RoutedEventArgs e) {
             this.m_buttonNext = sender as Button;
 
-            // Setup timer to periodically check to detect camera access.
+            // Setup timer to periodically check to detect camera access. An earlier poll is stopped
+            // so that a second load leaves one timer running.
+            if (this.m_checkCameraTimer != null) {
+                this.m_checkCameraTimer.Stop();
+            }
             this.m_checkCameraTimer = new DispatcherTimer(DispatcherPriority.Normal);
             // Polls every 100 ms on the UI thread; the Next button is enabled only once capture is
             // running, so the health check never opens on a stopped camera.

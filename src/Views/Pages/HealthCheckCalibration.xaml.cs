@@ -187,6 +187,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages {
             this.m_calibrationTimer.Stop();
             this.m_warmupTimer.Stop();
             this.m_renderTimer.Stop();
+            Foundation.ModalVisibilityChanged -= new RoutedEventHandler(Foundation_ModalVisibilityChanged);
             Utils.CheckForApiErrors(CameraCalibratorDLL.dxDestroy());
         }
 
