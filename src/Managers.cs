@@ -751,18 +751,6 @@ namespace Intel.DS.CameraCalibrator {
             return rtb;
         }
     }
-    
-    public class ApiException: System.Exception
-    {
-        public ApiException()
-        { }
-    }
-    
-    public class UnexpectedException: System.Exception
-    {
-        public UnexpectedException()
-        { }
-    }
 }
 
 #pragma warning restore 1591
