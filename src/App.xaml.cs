@@ -46,7 +46,7 @@ namespace Intel.DS.CameraCalibrator
             InitializeComponent();
 
             // Save the current UTC time as the time of the last run
-            Utils.Registry.SetLong("LastRun", DateTime.UtcNow.Ticks);
+            Utils.Registry.SetLong(Utils.Registry.KEY_LAST_RUN, DateTime.UtcNow.Ticks);
         }
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -120,12 +120,12 @@ namespace Intel.DS.CameraCalibrator
             {
                 get
                 {
-                    return Version.Equals(Utils.Registry.GetString("AcceptedEULA"));
+                    return Version.Equals(Utils.Registry.GetString(Utils.Registry.KEY_ACCEPTED_EULA));
                 }
                 set
                 {
                     // Clearing the stored version makes the getter return false.
-                    Utils.Registry.SetString("AcceptedEULA", (value ? Version : ""));
+                    Utils.Registry.SetString(Utils.Registry.KEY_ACCEPTED_EULA, (value ? Version : ""));
                 }
             }
         }

@@ -127,14 +127,14 @@ namespace Intel.DS.CameraCalibrator
                         case CameraCalibratorDLL.APIStatus.API_DLL_ERROR:
                             {
                                 errorLiteral = Strings.Modal_Errors_Missing_Dependencies_Title;
-                                errorExtraText = String.Format(Strings.Modal_Errors_Missing_Dependencies_Short_Text, "DSAPI.dll") + Environment.NewLine + "[expected v" + App.Global.ExpectedDSAPIVersion.ToString() + ", found none]";
+                                errorExtraText = String.Format(Strings.Modal_Errors_Missing_Dependencies_Short_Text, CameraCalibratorDLL.CAMERA_CALIBRATOR_DSAPI_DLL_NAME) + Environment.NewLine + "[expected v" + App.Global.ExpectedDSAPIVersion.ToString() + ", found none]";
                             }
                             break;
 
                         case CameraCalibratorDLL.APIStatus.API_DLL_VERSION_ERROR:
                             {
                                 errorLiteral = Strings.Modal_Errors_Missing_Dependencies_Title;
-                                errorExtraText = String.Format(Strings.Modal_Errors_Missing_Dependencies_Text, "DSAPI.dll") + Environment.NewLine + "[expected v" + App.Global.ExpectedDSAPIVersion.ToString() + ", found v" + App.Global.ActualDSAPIVersion.ToString() + "]";
+                                errorExtraText = String.Format(Strings.Modal_Errors_Missing_Dependencies_Text, CameraCalibratorDLL.CAMERA_CALIBRATOR_DSAPI_DLL_NAME) + Environment.NewLine + "[expected v" + App.Global.ExpectedDSAPIVersion.ToString() + ", found v" + App.Global.ActualDSAPIVersion.ToString() + "]";
                             }
                             break;
 
@@ -153,7 +153,7 @@ namespace Intel.DS.CameraCalibrator
                 errorCode = "DLL_NOT_FOUND_ERROR";
                 errorDescription = exception.GetType().ToString() + ": " + exception.Message + Environment.NewLine + exception.StackTrace;
                 errorLiteral = Strings.Modal_Errors_Missing_Dependencies_Title;
-                errorExtraText = String.Format(Strings.Modal_Errors_Missing_Dependencies_Text, "CameraCalibrator.dll");
+                errorExtraText = String.Format(Strings.Modal_Errors_Missing_Dependencies_Text, CameraCalibratorDLL.CAMERA_CALIBRATOR_DLL_NAME);
             }
             // unknown error class
             else

@@ -650,7 +650,7 @@ namespace Intel.DS.CameraCalibrator.Controls
             HideModal();
             // The progress display is started before the event and the background work, so it is
             // already visible while the reset runs.
-            ShowProgress(Strings.Progress_ApplyingCalibration, 5);
+            ShowProgress(Strings.Progress_ApplyingCalibration, App.Global.CALIBRATION_PROGRESS_SECONDS);
             RaiseEvent(new RoutedEventArgs(applyFactoryDefaultsEvent, this));
             var task = Task.Factory.StartNew(() =>
                 {

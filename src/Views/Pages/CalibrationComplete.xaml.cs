@@ -20,7 +20,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages {
                 (sender as TextBlock).Visibility = Visibility.Visible;
             } else {
                 // Track this calibration, but no need for factory calibration. 
-                Utils.Registry.SetLong("LastCalibration", DateTime.UtcNow.Ticks);
+                Utils.Registry.SetLong(Utils.Registry.KEY_LAST_CALIBRATION, DateTime.UtcNow.Ticks);
             }
         }
     }

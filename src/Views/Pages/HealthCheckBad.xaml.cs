@@ -26,7 +26,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages {
 
         private async void ButtonClickApplyCalibration(Object sender, RoutedEventArgs e) {
             // Show progress modal.     
-            Foundation.ShowProgress(Strings.Progress_ApplyingCalibration, 5);
+            Foundation.ShowProgress(Strings.Progress_ApplyingCalibration, App.Global.CALIBRATION_PROGRESS_SECONDS);
 
             // Apply calibration, use Task to avoid UI lockup.
             await Task.Factory.StartNew(() => {

@@ -20,7 +20,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages
             InitializeComponent();
             // This runs whenever the page is constructed, so reaching this page is what records
             // the calibration time.
-            Utils.Registry.SetLong("LastCalibration", DateTime.UtcNow.Ticks);           // track when the last successful calibration ocurred
+            Utils.Registry.SetLong(Utils.Registry.KEY_LAST_CALIBRATION, DateTime.UtcNow.Ticks);           // track when the last successful calibration ocurred
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages
             // The confirm modal is hidden first so it does not stay open while the progress
             // display is showing.
             Foundation.HideModal();
-            Foundation.ShowProgress(P.Strings.Progress_ApplyingCalibration, 5);
+            Foundation.ShowProgress(P.Strings.Progress_ApplyingCalibration, App.Global.CALIBRATION_PROGRESS_SECONDS);
             // The apply call and the polling run off the UI thread so the window keeps redrawing
             // progress while the call blocks.
             await Task.Factory.StartNew(() =>

@@ -301,7 +301,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            Utils.Registry.SetString("InstalledVersion", App.Global.Version);
+            Utils.Registry.SetString(Utils.Registry.KEY_INSTALLED_VERSION, App.Global.Version);
 
             if (!App.Global.AcceptedEULA)
             {
