@@ -282,9 +282,7 @@ namespace Intel.DS.CameraCalibrator {
             if (((s_animationManager != null) 
                         && ((s_animationManager.m_image != null) 
                         && (s_animationManager.m_webBrowser != null)))) {
-                System.Windows.Media.ImageSource oldSource = s_animationManager.m_image.Source;
-                System.Windows.Media.ImageSource newSource = s_animationManager.RenderWebBrowserToBitmapSource();
-                s_animationManager.m_image.Source = newSource;
+                s_animationManager.m_image.Source = s_animationManager.RenderWebBrowserToBitmapSource();
             }
         }
         
@@ -627,9 +625,7 @@ namespace Intel.DS.CameraCalibrator {
                 // The loop walks first children down the visual tree until a Foundation is found.
                 // Each page is expected to have one on that path; GetChild throws if the chain
                 // ends first.
-                for (
-                ; (true == true); 
-                ) {
+                while (true) {
                     System.Windows.DependencyObject child = System.Windows.Media.VisualTreeHelper.GetChild(content, 0);
                     foundation = (child as Intel.DS.CameraCalibrator.Controls.Foundation);
                     if ((foundation != null)) {

@@ -307,9 +307,6 @@ namespace Intel.DS.CameraCalibrator
             private const uint SERVICE_NO_CHANGE = 0xFFFFFFFF;
 
 
-            [DllImport("kernel32.dll", SetLastError = true)]
-            private static extern int GetLastError();
-
             [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError=true)]
             static extern IntPtr OpenSCManager(string machineName, string databaseName, uint dwAccess);
 
@@ -627,7 +624,7 @@ namespace Intel.DS.CameraCalibrator
                         var response = await client.GetAsync(UPDATE_URI);
                         if (response.IsSuccessStatusCode)
                         {
-                            var message = (byte[])(await response.Content.ReadAsByteArrayAsync());
+                            var message = await response.Content.ReadAsByteArrayAsync();
                             var json = Security.VerifyAndDecode(message);
                             if (json != null)
                             {

@@ -585,11 +585,8 @@ namespace Intel.DS.CameraCalibrator.Controls
         {
             m_menuMore.Visibility = Visibility.Hidden;
 
-            string versionWithTest = App.Global.Version;
-            string supportedCameras = App.Global.SupportedCameras;
-
             var textInlineCollection = new List<Inline>() {
-                new Run(string.Format(Strings.Modal_About_Text, versionWithTest, supportedCameras)),
+                new Run(string.Format(Strings.Modal_About_Text, App.Global.Version, App.Global.SupportedCameras)),
                 new LineBreak(),
             };
 

@@ -257,8 +257,7 @@ namespace Intel.DS.CameraCalibrator.Views.Pages {
 
                     // Capture is stopped before leaving; both result pages run without a live
                     // camera.
-                    bool result = CameraCalibratorDLL.dsStopCapture();
-                    Utils.CheckForApiErrors(result);
+                    Utils.CheckForApiErrors(CameraCalibratorDLL.dsStopCapture());
                     if (failed) {
                         NavigationManager.GoToPath("Views/Pages/HealthCheckBad.xaml");
                     } else {
