@@ -34,7 +34,7 @@ namespace Intel.DS.CameraCalibrator
             // bring the main window of the other instance to the front 
             if (!SingletonMutex.WaitOne(TimeSpan.Zero, true))
             {
-                BringToFront(Intel.DS.CameraCalibrator.Properties.Strings.Application_Title);
+                BringToFront(Strings.Application_Title);
                 // Shutdown only queues the exit, so the return below is what skips the handlers
                 // and the registry write for this instance.
                 Current.Shutdown();

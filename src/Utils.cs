@@ -49,7 +49,7 @@ namespace Intel.DS.CameraCalibrator
 
                 if (!File.Exists(errorLogPath + @"\Errors.log"))
                 {
-                    File.WriteAllText(errorLogPath + @"\Errors.log", Intel.DS.CameraCalibrator.Properties.Strings.Application_Title + ": " + @"Errors.log" + Environment.NewLine);
+                    File.WriteAllText(errorLogPath + @"\Errors.log", Strings.Application_Title + ": " + @"Errors.log" + Environment.NewLine);
                 }
 
                 // write to log

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-
 namespace Intel.DS.CameraCalibrator.Views.Windows
 {
     /// <summary>
@@ -230,7 +229,6 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
             {
                 s_mainWindow.m_progressDone = true;
 
-
                 s_mainWindow.progress.Visibility = Visibility.Hidden;
 
                 if (s_mainWindow.m_progressTimer != null)
@@ -242,10 +240,6 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
         }
 
         public static bool IsProgressDone() => (s_mainWindow != null) ? s_mainWindow.m_progressDone : false;
-
-
-
-
 
         private bool m_isDcmInteractionDone;
         private bool m_isBasicInitializationDone;
@@ -260,12 +254,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
         private int m_progressStart;
         private int m_progressTimeMs;
 
-
-
-
-
-
-        private CancellationTokenSource mDownloadCancellationTokenSource;
+        private CancellationTokenSource m_downloadCancellationTokenSource;
 
         public MainWindow()
         {
@@ -275,7 +264,6 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
             m_isDcmInteractionDone = false;
             m_isBasicInitializationDone = false;
             m_windowCanBeClosed = false;
-
 
             Loaded += MainWindow_Loaded;
             Closing += MainWindow_Closing;
@@ -291,21 +279,13 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
             NavigationManager.GoToPath(@"Views/Pages/Overview.xaml");
         }
 
-
-
-
-
-
-
-
-
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             Utils.Registry.SetString(Utils.Registry.KEY_INSTALLED_VERSION, App.Global.Version);
 
             if (!App.Global.AcceptedEULA)
             {
-                ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_EULA_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_EULA_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Accept, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Decline, ButtonClickModalEULAAccept, ButtonClickModalEULADecline);
+                ShowModal(Strings.Modal_EULA_Title, Strings.Modal_EULA_Text, Strings.Buttons_Accept, Strings.Buttons_Decline, ButtonClickModalEULAAccept, ButtonClickModalEULADecline);
             }
             else
             {
@@ -329,7 +309,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                     {
                         if (App.Global.ExpectedDSAPIVersion.IsNewerThan(App.Global.ActualDSAPIVersion))
                         {//if api version from studio is above the api dll version from studio
-                            ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_DCM_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateExit, null);
+                            ShowModal(Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Strings.Modal_SoftwareUpdate_Available_DCM_Text, Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateExit, null);
                         }
                         else
                         {//if api version from studio is below the api dll version from studio
@@ -337,11 +317,11 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                             var updateAvailable = Utils.Update.IsNewerVersionAvailable();
                             if (updateAvailable == Utils.Update.UpdateAvailable.Yes)
                             {
-                                ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Yes, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Exit, ButtonClickModalSoftwareUpdateYes, ButtonClickModalSoftwareUpdateExit);
+                                ShowModal(Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Strings.Modal_SoftwareUpdate_Available_Text, Strings.Buttons_Yes, Strings.Buttons_Exit, ButtonClickModalSoftwareUpdateYes, ButtonClickModalSoftwareUpdateExit);
                             }
                             else if (updateAvailable == Utils.Update.UpdateAvailable.YesButDcmIsOld)
                             {
-                                ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_DCM_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateExit, null);
+                                ShowModal(Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Strings.Modal_SoftwareUpdate_Available_DCM_Text, Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateExit, null);
                             }
                             else
                             {
@@ -367,11 +347,6 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
             }, TaskCreationOptions.LongRunning);
         }
 
-
-
-
-
-
         private void performInitializationStageZero()
         {
             Task.Factory.StartNew(() =>
@@ -382,7 +357,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                 {
                     if (CameraCalibratorDLL.getLastAPIStatus() == CameraCalibratorDLL.APIStatus.API_DS_ERROR && CameraCalibratorDLL.getLastDSStatus() == CameraCalibratorDLL.DSStatus.DS_HARDWARE_IN_USE)
                     {
-                        ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_Errors_Camera_Busy_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_Errors_Camera_Busy_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_OK, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Exit, ButtonClickModalBusyOK, ButtonClickModalBusyExit);
+                        ShowModal(Strings.Modal_Errors_Camera_Busy_Title, Strings.Modal_Errors_Camera_Busy_Text, Strings.Buttons_OK, Strings.Buttons_Exit, ButtonClickModalBusyOK, ButtonClickModalBusyExit);
                     }
                     else
                     {
@@ -419,11 +394,11 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                     var updateAvailable = Utils.Update.IsNewerVersionAvailable();
                     if (updateAvailable == Utils.Update.UpdateAvailable.Yes)
                     {
-                        ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Yes, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_No, ButtonClickModalSoftwareUpdateYes, ButtonClickModalSoftwareUpdateNo);
+                        ShowModal(Strings.Modal_SoftwareUpdate_Available_Title, Strings.Modal_SoftwareUpdate_Available_Text, Strings.Buttons_Yes, Strings.Buttons_No, ButtonClickModalSoftwareUpdateYes, ButtonClickModalSoftwareUpdateNo);
                     }
                     else if (updateAvailable == Utils.Update.UpdateAvailable.YesButDcmIsOld)
                     {
-                        ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_DCM_Text, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_OK, null, ButtonClickModalSoftwareUpdateOk, null);
+                        ShowModal(Strings.Modal_SoftwareUpdate_Available_Title, Strings.Modal_SoftwareUpdate_Available_DCM_Text, Strings.Buttons_OK, null, ButtonClickModalSoftwareUpdateOk, null);
                     }
                     else
                     {
@@ -452,25 +427,6 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
             }, TaskCreationOptions.LongRunning);
         }
 
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
         private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             double minWidth = (double)System.Windows.Application.Current.Resources["DS.Window.MinWidth"];
@@ -493,7 +449,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
         {
             if (m_exitConfirmationEnabled && !m_windowCanBeClosed)
             {
-                ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_Exit_Title, "", Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Yes, Intel.DS.CameraCalibrator.Properties.Strings.Buttons_No, ButtonClickModalExitYes, ButtonClickModalExitNo);
+                ShowModal(Strings.Modal_Exit_Title, "", Strings.Buttons_Yes, Strings.Buttons_No, ButtonClickModalExitYes, ButtonClickModalExitNo);
                 e.Cancel = true;
             }
         }
@@ -592,9 +548,9 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
 
         private async void ButtonClickModalSoftwareUpdateYes(object sender, RoutedEventArgs e)
         {
-            mDownloadCancellationTokenSource = new CancellationTokenSource();
+            m_downloadCancellationTokenSource = new CancellationTokenSource();
 
-            ShowModal(m_isDcmInteractionDone ? Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Title : Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Downloading_Text, null, true, null, m_isDcmInteractionDone ? Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Cancel : Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateDownloadingCancel);
+            ShowModal(m_isDcmInteractionDone ? Strings.Modal_SoftwareUpdate_Available_Title : Strings.Modal_SoftwareUpdate_Available_Mandatory_Title, Strings.Modal_SoftwareUpdate_Downloading_Text, null, true, null, m_isDcmInteractionDone ? Strings.Buttons_Cancel : Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateDownloadingCancel);
 
             try
             {
@@ -605,7 +561,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                     {
                         if (progress < 1)
                         {
-                            ShowModal(Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Unable_Title, Intel.DS.CameraCalibrator.Properties.Strings.Modal_SoftwareUpdate_Unable_Text, null, m_isDcmInteractionDone ? Intel.DS.CameraCalibrator.Properties.Strings.Buttons_OK : Intel.DS.CameraCalibrator.Properties.Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateUnableOK);
+                            ShowModal(Strings.Modal_SoftwareUpdate_Unable_Title, Strings.Modal_SoftwareUpdate_Unable_Text, null, m_isDcmInteractionDone ? Strings.Buttons_OK : Strings.Buttons_Exit, null, ButtonClickModalSoftwareUpdateUnableOK);
                         }
                         else
                         {
@@ -615,7 +571,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                     }
                     else
                     {
-                        if (mDownloadCancellationTokenSource.IsCancellationRequested)
+                        if (m_downloadCancellationTokenSource.IsCancellationRequested)
                         {
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
@@ -634,7 +590,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
                             }));
                         }
                     }
-                }, mDownloadCancellationTokenSource.Token);
+                }, m_downloadCancellationTokenSource.Token);
             }
             catch (TaskCanceledException)
             {
@@ -681,7 +637,7 @@ namespace Intel.DS.CameraCalibrator.Views.Windows
 
         private void ButtonClickModalSoftwareUpdateDownloadingCancel(object sender, RoutedEventArgs e)
         {
-            mDownloadCancellationTokenSource.Cancel();
+            m_downloadCancellationTokenSource.Cancel();
         }
 
         private void ButtonClickModalSoftwareUpdateUnableOK(object sender, RoutedEventArgs e)
