@@ -61,12 +61,12 @@ namespace Intel.DS.CameraCalibrator {
                 s_animationManager.m_webBrowser.Height = ((int)(System.Math.Round((height * scale))));
                 try {
                     System.Collections.Generic.List<string> animationFiles = new System.Collections.Generic.List<string>();
-                    string exePath = (System.IO.Directory.GetCurrentDirectory() + "\\anim\\");
-                    if (System.IO.Directory.Exists(exePath)) {
+                    string animationPath = (System.IO.Directory.GetCurrentDirectory() + "\\anim\\");
+                    if (System.IO.Directory.Exists(animationPath)) {
                         // Matching is by case-insensitive prefix on the file name. The file names
                         // are lowered but animationName is not, so the name passed in must already
                         // be lower case.
-                        animationFiles = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(System.IO.Directory.EnumerateFiles(exePath), new System.Func<string, string>(System.IO.Path.GetFileName)), (string file) => {
+                        animationFiles = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(System.IO.Directory.EnumerateFiles(animationPath), new System.Func<string, string>(System.IO.Path.GetFileName)), (string file) => {
                                     return (file.ToLower().StartsWith(animationName) && file.ToLower().EndsWith(".html"));
                                 }));
                     }
@@ -75,7 +75,7 @@ namespace Intel.DS.CameraCalibrator {
                         // "intro_2.html" wins over "intro_1.html".
                         animationFiles.Sort();
                         string animation = "";
-                        using (System.IO.StreamReader reader = new System.IO.StreamReader((exePath + System.Linq.Enumerable.Last(animationFiles)))) {
+                        using (System.IO.StreamReader reader = new System.IO.StreamReader((animationPath + System.Linq.Enumerable.Last(animationFiles)))) {
                             animation = reader.ReadToEnd();
                         }
                         int displayWidth = width;
@@ -90,8 +90,8 @@ namespace Intel.DS.CameraCalibrator {
                         // The base element makes the animation's relative script and image
                         // references resolve against the anim folder, even though the page is
                         // loaded from a string.
-                        string filePath = (("<base href=\"file:///" 
-                                    + (exePath + "\" />")));
+                        string baseElement = (("<base href=\"file:///" 
+                                    + (animationPath + "\" />")));
                         // The footer hides the canvas until sizing is done. The host later polls
                         // isAnimationReady, which turns true only once waitForStage has shown the
                         // canvas.
@@ -165,7 +165,7 @@ namespace Intel.DS.CameraCalibrator {
                         s_animationManager.m_lastFrameNumber = 0;
                         s_animationManager.m_webBrowser.DocumentText = ((((header 
                                         + (compatibilityView 
-                                        + (filePath + animation))) 
+                                        + (baseElement + animation))) 
                                         + footer)));
                         return true;
                     } else {

@@ -32,10 +32,10 @@ namespace Intel.DS.CameraCalibrator.Views.Pages
             {
                 for (var x = 0; x < m_acknowledgements.Count(); x += 2)
                 {
-                    var paragraph_answer = new TextBlock();
-                    paragraph_answer.Style = Application.Current.Resources["DS.TextBlock.Paragraph.Acknowledgements"] as Style;
-                    paragraph_answer.Text = m_acknowledgements[x];
-                    panel.Children.Add(paragraph_answer);
+                    var paragraph_acknowledgement = new TextBlock();
+                    paragraph_acknowledgement.Style = Application.Current.Resources["DS.TextBlock.Paragraph.Acknowledgements"] as Style;
+                    paragraph_acknowledgement.Text = m_acknowledgements[x];
+                    panel.Children.Add(paragraph_acknowledgement);
                 }
                 // The content is added before ContentLoaded is called, so the scroller sees the
                 // final content.
